@@ -1,0 +1,12 @@
+namespace Brarovo.Softphone.Shared
+{
+    /// <summary>
+    /// SIP transport.
+    /// </summary>
+    public enum TransportProtocol
+    {
+        Udp,
+        Tcp,
+        Both,
+    }
+}
