@@ -122,10 +122,9 @@ namespace Brarovo.Softphone.Host
 
         public void Shutdown()
         {
-            this.processOutputWrite?.Quit();
-
             try
             {
+                this.processOutputWrite?.Quit();
                 if (this.processStarted) this.process.WaitForExit();
             }
             catch (Exception ex) when (ex is Win32Exception || ex is SystemException)
