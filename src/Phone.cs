@@ -25,6 +25,8 @@ namespace Brarovo.Softphone.Host
 
         private readonly CompositeDisposable resources = new CompositeDisposable();
 
+        private readonly SerialDisposable incomingCallsSubscription = new SerialDisposable();
+
         private readonly Subject<IIncomingPhoneCall> incomingCallsSubject;
 
         private readonly Subject<CallState> callStateSubject;
@@ -57,6 +59,7 @@ namespace Brarovo.Softphone.Host
             this.callStateSubject = new Subject<CallState>();
             this.microphoneStateSubject = new Subject<bool>();
             this.connectionTimeout = settings.ConnectionTimeout;
+            this.resources.Add(this.incomingCallsSubscription);
 
             parser.CallStateChanges
                   .Select(
@@ -83,9 +86,9 @@ namespace Brarovo.Softphone.Host
             {
                 if (this.Disposed) return;
 
-                this.incomingCallsSubject.Dispose();
-
                 this.resources.Dispose();
+
+                this.incomingCallsSubject.Dispose();
 
                 base.Dispose();
             }
@@ -166,7 +169,7 @@ namespace Brarovo.Softphone.Host
         private void SubscribeOnIncomingCalls()
         {
             this.log.Debug("Subscription to incoming calls");
-            this.parser.IncomingCallChanges
+            this.incomingCallsSubscription.Disposable = this.parser.IncomingCallChanges
                 .Do(call =>
                 {
                     this.log.Debug($"Received incoming call from {call.Name ?? "unknown"} ({call.Number}).");

@@ -105,9 +105,7 @@ namespace Brarovo.Softphone.Host.Tests
             var phone = this.Connect();
             var incoming = phone.IncomingCalls.FirstAsync().Timeout(Timeout).ToTask();
 
-            var invite = Encoding.ASCII.GetBytes("INVITE sip:alice@127.0.0.1 SIP/2.0\r\nFrom: \"Alice\" <sip:+100@127.0.0.1>\r\n\r\n");
-            using (var udp = new UdpClient())
-                udp.Send(invite, invite.Length, "127.0.0.1", this.settings.MinPort);
+            this.SendInvite();
             var call = await incoming;
             Assert.Equal("+100", call.UserName);
             Assert.True(this.Logged("<<<cc 1 0"));
@@ -118,6 +116,18 @@ namespace Brarovo.Softphone.Host.Tests
             Assert.Equal(CallState.Active, await active);
             Assert.False(await muted);
             Assert.True(this.Logged("<<<cd 1 0"));
+        }
+
+        [Fact]
+        public void IncomingCall_AfterThePhoneIsDisposed_NeitherRingsNorFails()
+        {
+            var phone = this.Connect();
+            phone.Dispose();
+
+            this.SendInvite();
+
+            Assert.True(SpinWait.SpinUntil(() => this.Logged("Press a to answer"), Timeout));
+            Assert.False(this.Logged("<<<cc 1 0"));
         }
 
         [Fact]
@@ -178,6 +188,13 @@ namespace Brarovo.Softphone.Host.Tests
             var phone = (Phone)this.host.Create(this.settings);
             phone.Connect();
             return phone;
+        }
+
+        private void SendInvite()
+        {
+            var invite = Encoding.ASCII.GetBytes("INVITE sip:alice@127.0.0.1 SIP/2.0\r\nFrom: \"Alice\" <sip:+100@127.0.0.1>\r\n\r\n");
+            using (var udp = new UdpClient())
+                udp.Send(invite, invite.Length, "127.0.0.1", this.settings.MinPort);
         }
 
         private bool Logged(string text)
