@@ -36,6 +36,11 @@ namespace Brarovo.Softphone.Host.Tests
                 phone.Connect();
                 Assert.Equal(PhoneState.Connected, phone.State);
 
+                // Only this user may connect to the host's channel.
+                var socket = Path.Combine(Path.GetTempPath(), RemotingHelper.GetChannelName("Brarovo.Softphone.Host", process.Id));
+                using (var stat = Process.Start(new ProcessStartInfo("stat", $"-c %a \"{socket}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                    Assert.Equal("600", stat.StandardOutput.ReadToEnd().Trim());
+
                 host.Shutdown();
                 Assert.True(process.WaitForExit(10000));
                 Assert.Equal(0, process.ExitCode);
