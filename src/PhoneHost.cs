@@ -27,13 +27,13 @@ namespace Brarovo.Softphone.Host
     {
         private Phone phone;
         private ProcessOutputParser processOutputParser;
-        private ProcessOutputWriter processOutputWrite;
+        private ProcessOutputWriter processOutputWriter;
 
         private readonly Process process;
         private readonly ILog log;
         private readonly EventWaitHandle shutdownSignal;
 
-        private const string SoftphoneLogName = "pjsua.log";
+        private const string PjSuaLogFileName = "pjsua.log";
         private const string PjSuaConfigFileName = "pjsua.cfg";
         private const string RingtoneFileName = "ringback.wav";
         private bool processStarted;
@@ -73,27 +73,27 @@ namespace Brarovo.Softphone.Host
 
             var configFileExists = File.Exists(PjSuaConfigFileName);
 
-            var internalLogPath = $"\"{Path.Combine(this.internalLogPath, SoftphoneLogName)}\"";
+            var logFilePath = $"\"{Path.Combine(this.internalLogPath, PjSuaLogFileName)}\"";
 
-            var console = BuildConsoleArguments(
+            var arguments = BuildConsoleArguments(
                 settings,
-                internalLogPath,
+                logFilePath,
                 ringtoneFilePath,
                 configFileExists,
                 port);
-            this.process.StartInfo.Arguments = console;
+            this.process.StartInfo.Arguments = arguments;
             this.process.Start();
 
             var processId = ProcessHelper.TryGetProcessId(this.process, "PJSua", this.log);
 
-            var sanitizedConsole = BuildConsoleArguments(
+            var sanitizedArguments = BuildConsoleArguments(
                 settings,
-                internalLogPath,
+                logFilePath,
                 ringtoneFilePath,
                 configFileExists,
                 port,
                 true);
-            this.log.Debug($"PJSua process {processId} started with arguments: {sanitizedConsole}");
+            this.log.Debug($"PJSua process {processId} started with arguments: {sanitizedArguments}");
 
             if (configFileExists)
                 this.DumpConfigFileContent();
@@ -115,8 +115,8 @@ namespace Brarovo.Softphone.Host
             
             this.StartHost(settings);
 
-            this.processOutputWrite = new ProcessOutputWriter(this.process.StandardInput, this.log, settings.TransportProtocol);
-            this.phone = new Phone(this.log, this.processOutputParser, this.processOutputWrite, settings);
+            this.processOutputWriter = new ProcessOutputWriter(this.process.StandardInput, this.log, settings.TransportProtocol);
+            this.phone = new Phone(this.log, this.processOutputParser, this.processOutputWriter, settings);
             return this.phone;
         }
 
@@ -124,7 +124,7 @@ namespace Brarovo.Softphone.Host
         {
             try
             {
-                this.processOutputWrite?.Quit();
+                this.processOutputWriter?.Quit();
                 if (this.processStarted) this.process.WaitForExit();
             }
             catch (Exception ex) when (ex is Win32Exception || ex is SystemException)
