@@ -51,7 +51,7 @@ namespace Brarovo.Softphone.Host
         public override void Dispose()
         {
             if (this.Disposed) return;
-            this.TerminalInternal();
+            this.TerminateInternal();
 
             this.resources.Dispose();
 
@@ -63,7 +63,7 @@ namespace Brarovo.Softphone.Host
         public string UserName { get; }
         public string CallId { get; set; }
 
-        private void TerminalInternal()
+        private void TerminateInternal()
         {
             this.stopRingtoneCallback?.Invoke();
             this.Terminate();
