@@ -11,7 +11,7 @@ namespace Brarovo.Softphone.Host.ConsoleUtils
 	internal sealed class Logger : IDisposable
 	{
 		private const int LogFileAgeDays = 90;
-		private const string DateYyyyMmDdHhMmSsFffPtmn = @"[%date{yyyy-MM-dd HH:mm:ss,fff}] %5p [%2t] - %m%n";
+		private const string ConversionPattern = @"[%date{yyyy-MM-dd HH:mm:ss,fff}] %5p [%2t] - %m%n";
 		private const string HostLogFileName = "softphone.log";
 
 		public Logger(string logFilePath)
@@ -23,7 +23,7 @@ namespace Brarovo.Softphone.Host.ConsoleUtils
 			var appender = new ZippedRollingFileAppender(useLocking: true, logFileAgeDays: LogFileAgeDays)
 			{
 				File = Path.Combine(logFilePath, HostLogFileName),
-				Layout = new PatternLayout(DateYyyyMmDdHhMmSsFffPtmn),
+				Layout = new PatternLayout(ConversionPattern),
 				LockingModel = new FileAppender.ExclusiveLock(),
 			};
 			BasicConfigurator.Configure(appender);
