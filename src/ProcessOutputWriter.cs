@@ -21,11 +21,11 @@ namespace Brarovo.Softphone.Host
 			this.transportProtocol = transportProtocol;
 		}
 
-		public void MakeCall(string number, string subDomain)
+		public void MakeCall(string number, string address)
 		{
 			var command = "m"
 					+ Environment.NewLine
-					+ "sip:" + number + "@" + subDomain
+					+ "sip:" + number + "@" + address
 					+ (transportProtocol == TransportProtocol.Tcp ? ";transport=tcp" : "")
 					+ Environment.NewLine
 					+ "URL"
