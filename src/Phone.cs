@@ -151,7 +151,7 @@ namespace Brarovo.Softphone.Host
                     case PhoneConnectionState.Initializing:
                     case PhoneConnectionState.Closing:
                         this.State = PhoneState.Disconnected;
-                        this.log.WarnFormat($"Connection failed with status: {connectionStateTask.Result}");
+                        this.log.Warn($"Connection failed with status: {connectionStateTask.Result}");
                         throw new ConnectionException("Connection failed", false);
 
                     case PhoneConnectionState.Running:
@@ -216,7 +216,7 @@ namespace Brarovo.Softphone.Host
                 {
                     case PhoneConnectionState.Running:
                         this.State = PhoneState.Connected;
-                        this.log.WarnFormat($"Disconnection failed.");
+                        this.log.Warn("Disconnection failed.");
                         throw new ConnectionException("Disconnection failed", false);
 
                     case PhoneConnectionState.Initializing:

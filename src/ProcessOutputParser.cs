@@ -146,7 +146,7 @@ namespace Brarovo.Softphone.Host
 			var match = regEx.Match(text);
 			if (!match.Success)
 			{
-				log.Debug($"Cant find incoming call arguments");
+				log.Debug("Cant find incoming call arguments");
 				return;
 			}
 
