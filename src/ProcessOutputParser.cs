@@ -26,7 +26,7 @@ namespace Brarovo.Softphone.Host
 	#region ProcessOutputParser
 	internal sealed class ProcessOutputParser : IDisposable
 	{
-		private readonly log4net.ILog log;
+		private readonly ILog log;
 
 		private readonly BehaviorSubject<PhoneConnectionState> phoneStateSubject =
 			new BehaviorSubject<PhoneConnectionState>(PhoneConnectionState.Initializing);

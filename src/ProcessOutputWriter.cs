@@ -9,7 +9,7 @@ namespace Brarovo.Softphone.Host
 	internal sealed class ProcessOutputWriter
 	{
 		private readonly StreamWriter streamWriter;
-		private readonly log4net.ILog log;
+		private readonly ILog log;
 		private readonly TransportProtocol transportProtocol;
 		private readonly object syncObject = new object();
 
